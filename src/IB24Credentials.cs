@@ -68,7 +68,7 @@ namespace MiddleLayerSubsystems
             get { return _sid; }
         }
 
-        public void InternalSetSid(string sid)
+        public void SetSid(string sid)
         {
             _sid = sid;
         }

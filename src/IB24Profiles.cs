@@ -1,6 +1,6 @@
 using System;
 using System.Collections.Generic;
-using System.Data.Objects;
+using System.Data.Entity.Core.Objects;
 using System.IO;
 using System.Linq;
 using System.Runtime.Serialization.Formatters.Binary;
@@ -131,7 +131,7 @@ namespace MiddleLayerSubsystems
               Utils.Logger.WriteText("Deserealized sharedSavedMachineSid was {0}", sharedSavedMachineSid);
 
               credentialsList.AddRange((List<IB24Credentials>) f.Deserialize(stream));
-              int deserializedMaxVer = credentialsList.Max(p => p.Ver);
+              int deserializedMaxVer = credentialsList.Max(p => p.InternalGetVersion());
               
               Utils.Logger.WriteText("Deserialized maxVer was {0}", deserializedMaxVer);
               foreach (var c in credentialsList)
