@@ -437,7 +437,7 @@ namespace MiddleLayerSubsystems
           catch (Exception e)
           {
             Utils.Logger.WriteException(e);
-            if (retryCounter >= 0 && e.Message.Contains("locked"))
+            if (retryCounter > 0 && e.Message.Contains("locked"))
             {
               retryCounter--;
               Thread.Sleep(3000);

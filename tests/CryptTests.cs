@@ -48,6 +48,9 @@ namespace MiddleLayerSubsystems.Tests
 
             properties.CreateNewKey(KeyPath, Password, false);
             Assert.False(properties.IsPathRemembered);
+            var firstKey = properties.Key;
+            properties.CreateNewKey(KeyPath, Encoding.UTF8.GetBytes("correct HORSE battery staple"), false);
+            Assert.NotEqual(firstKey.Take(16), properties.Key.Take(16));
         }
 
         [Fact]
@@ -67,7 +70,9 @@ namespace MiddleLayerSubsystems.Tests
             Assert.Throws<CryptoFileException>(() => importer.ImportPublicKey(Path.Combine(_folder, "missing.bin"), false));
             var shortFile = Path.Combine(_folder, "short.bin");
             File.WriteAllBytes(shortFile, new byte[63]);
-            Assert.Throws<CryptoFileException>(() => importer.ImportPublicKey(shortFile, false));
+            var fresh = new CryptingProperties(_userContext, new ProfileConfiguration());
+            Assert.Throws<CryptoFileException>(() => fresh.ImportPublicKey(shortFile, false));
+            Assert.False(fresh.IsKeySet);
         }
 
         [Fact]

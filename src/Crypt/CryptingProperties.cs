@@ -221,13 +221,13 @@ namespace MiddleLayerSubsystems.Crypt
                     throw new EncryptionKeyNotFound();
                 }
                 byte[] hash;
-                _key = new byte[32];
-                _iv = new byte[32];
                 hash = File.ReadAllBytes(_keyFilePath);
                 if (hash.Length != 64)
                 {
                     throw new CryptoFileException();
                 }
+                _key = new byte[32];
+                _iv = new byte[32];
                 Array.Copy(hash, 0, _key, 0, 32);
                 Array.Copy(hash, 32, _iv, 0, 32);
                 _configuration.HasEncryptionKeyEverBeenSet = true;
@@ -263,17 +263,14 @@ namespace MiddleLayerSubsystems.Crypt
 
         private void DeriveKeyFromPassword(byte[] password)
         {
-            byte[] part1, part2;
-            MD5 md5 = new MD5CryptoServiceProvider();
-            int passwordHalfLength = password.Length / 2;
-            int quaterLength = passwordHalfLength / 2;
-            part1 = md5.ComputeHash(password, 0, quaterLength);            //First quater of pass
-            part2 = md5.ComputeHash(password, quaterLength, quaterLength);  //Second quater of pass
-            _key = MergeHalfHashParts(part1, part2);
-
-            part1 = md5.ComputeHash(password, passwordHalfLength, quaterLength);            //Thrid quater of pass
-            part2 = md5.ComputeHash(password, passwordHalfLength + quaterLength, quaterLength);  //Fourth quater of pass
-            _iv = MergeHalfHashParts(part1, part2);
+            byte[] salt = new byte[16];
+            using (var random = new RNGCryptoServiceProvider())
+                random.GetBytes(salt);
+            using (var pbkdf2 = new Rfc2898DeriveBytes(password, salt, 100000, HashAlgorithmName.SHA256))
+            {
+                _key = pbkdf2.GetBytes(32);
+                _iv = pbkdf2.GetBytes(32);
+            }
         }
     }
 }
