@@ -98,8 +98,8 @@ namespace MiddleLayerSubsystems.Crypt
             {
                 try
                 {
-                    var filepathbyte = File.ReadAllBytes(_userContext.CryptingStoreKeyFilePath);
-                    _configuration.EncryptionKeyPath = Convert.ToBase64String(filepathbyte);
+                    var encryptedPathBytes = File.ReadAllBytes(_userContext.CryptingStoreKeyFilePath);
+                    _configuration.EncryptionKeyPath = Convert.ToBase64String(encryptedPathBytes);
                     File.Delete(_userContext.CryptingStoreKeyFilePath);
                 }
                 catch (Exception ex)
@@ -133,9 +133,9 @@ namespace MiddleLayerSubsystems.Crypt
             sa.IV = CryptConfiguration.CryptAesKeyIV;
             sa.Key = CryptConfiguration.CryptAesKeyIVKey;
             MemoryStream ms = new MemoryStream();
-            CryptoStream encryptStream = new CryptoStream(ms, sa.CreateDecryptor(), CryptoStreamMode.Write);
-            encryptStream.Write(buffer, 0, buffer.Length);
-            encryptStream.FlushFinalBlock();
+            CryptoStream decryptStream = new CryptoStream(ms, sa.CreateDecryptor(), CryptoStreamMode.Write);
+            decryptStream.Write(buffer, 0, buffer.Length);
+            decryptStream.FlushFinalBlock();
             ms.Position = 0;
             var streamReader = new StreamReader(ms);
             var path = streamReader.ReadToEnd();
@@ -220,45 +220,30 @@ namespace MiddleLayerSubsystems.Crypt
                 {
                     throw new EncryptionKeyNotFound();
                 }
-                byte[] hash;
-                hash = File.ReadAllBytes(_keyFilePath);
-                if (hash.Length != 64)
+                byte[] keyFileBytes = File.ReadAllBytes(_keyFilePath);
+                if (keyFileBytes.Length != 64)
                 {
                     throw new CryptoFileException();
                 }
                 _key = new byte[32];
                 _iv = new byte[32];
-                Array.Copy(hash, 0, _key, 0, 32);
-                Array.Copy(hash, 32, _iv, 0, 32);
+                Array.Copy(keyFileBytes, 0, _key, 0, 32);
+                Array.Copy(keyFileBytes, 32, _iv, 0, 32);
                 _configuration.HasEncryptionKeyEverBeenSet = true;
-            }
-            catch (IOException ex)
-            {
-                var exVar = new CryptoFileException(ex);
-                throw exVar;
             }
             catch (Exception ex)
             {
-                var exVar = new CryptoFileException(ex);
-                throw exVar;
+                throw new CryptoFileException(ex);
             }
         }
 
         private void SaveKeyToFile(string outputFile)
         {
-            byte[] hash;
-            try
-            {
-                hash = new byte[64];
-                Array.Copy(_key, 0, hash, 0, 32);
-                Array.Copy(_iv, 0, hash, 32, 32);
+            byte[] keyFileBytes = new byte[64];
+            Array.Copy(_key, 0, keyFileBytes, 0, 32);
+            Array.Copy(_iv, 0, keyFileBytes, 32, 32);
 
-                File.WriteAllBytes(outputFile, hash);
-            }
-            catch (Exception)
-            {
-                throw;
-            }
+            File.WriteAllBytes(outputFile, keyFileBytes);
         }
 
         private void DeriveKeyFromPassword(byte[] password)
