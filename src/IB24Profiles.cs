@@ -59,7 +59,7 @@ namespace MiddleLayerSubsystems
     private IAuthCredentials GetAuthCredentials(Users user, string guiSid)
     {
       if (user.PasswordType == 1)
-        return new CymeVelCore.PlainAuthCredentials(user.Login, guiSid, Decrypt(user.Password));
+        return new PlainAuthCredentials(user.Login, guiSid, Decrypt(user.Password));
 
       if (user.PasswordType == 2)
       {
@@ -76,13 +76,13 @@ namespace MiddleLayerSubsystems
 
     public string Encrypt(char[] textToEncrypt)
     {
-      byte[] toEncryptedArray;
+      byte[] encrypted;
       using (var enc = cryptic.CreateEncryptor())
       {
         var source = Encoding.UTF8.GetBytes(textToEncrypt);
-        toEncryptedArray = Encrypt(source, enc);
+        encrypted = Transform(source, enc);
       }
-      return Convert.ToBase64String(toEncryptedArray);
+      return Convert.ToBase64String(encrypted);
     }
 
     public char[] Decrypt(string encryptedText)
@@ -91,18 +91,18 @@ namespace MiddleLayerSubsystems
       using (var dec = cryptic.CreateDecryptor())
       {
         var source = Convert.FromBase64String(encryptedText);
-        destination = Encrypt(source, dec);
+        destination = Transform(source, dec);
       }
       return Encoding.UTF8.GetChars(destination);
     }
 
-    private byte[] Encrypt(byte[] source, ICryptoTransform enc)
+    private byte[] Transform(byte[] source, ICryptoTransform transform)
     {
       var dstStream = new MemoryStream();
 
-      using (var srcStream = new CryptoStream(dstStream, enc, CryptoStreamMode.Write))
+      using (var cryptoStream = new CryptoStream(dstStream, transform, CryptoStreamMode.Write))
       {
-        srcStream.Write(source, 0, source.Length);
+        cryptoStream.Write(source, 0, source.Length);
       }
 
       return dstStream.ToArray();
@@ -124,10 +124,10 @@ namespace MiddleLayerSubsystems
             try
             {
               var f = new BinaryFormatter { Binder = new IB24CredentialsBinaryBinder() };
-              var autLoginUserIndexGui =  (int) f.Deserialize(stream);
+              var autoLoginUserIndexGui = (int) f.Deserialize(stream);
               string sharedSavedMachineSid = (string) f.Deserialize(stream);
 
-              Utils.Logger.WriteText("Deserealized autoLoginUserIndex was {0}", autLoginUserIndexGui);
+              Utils.Logger.WriteText("Deserealized autoLoginUserIndex was {0}", autoLoginUserIndexGui);
               Utils.Logger.WriteText("Deserealized sharedSavedMachineSid was {0}", sharedSavedMachineSid);
 
               credentialsList.AddRange((List<IB24Credentials>) f.Deserialize(stream));
@@ -138,15 +138,15 @@ namespace MiddleLayerSubsystems
                 Utils.Logger.WriteText(@"|Deserialized item|, login {0}, email {1}, sid {2}",
                   c.Login, c.Email, c.Sid);
 
-              if (autLoginUserIndexGui != -1 && deserializedMaxVer < 2)
+              if (autoLoginUserIndexGui != -1 && deserializedMaxVer < 2)
               {
-                credentialsList[autLoginUserIndexGui].SetSid(sharedSavedMachineSid);
-                credentialsList[autLoginUserIndexGui].AutoLoginGui = true;
-                credentialsList[autLoginUserIndexGui].AutoLoginByService = true;
+                credentialsList[autoLoginUserIndexGui].SetSid(sharedSavedMachineSid);
+                credentialsList[autoLoginUserIndexGui].AutoLoginGui = true;
+                credentialsList[autoLoginUserIndexGui].AutoLoginByService = true;
               }
-              if (autLoginUserIndexGui != -1 && deserializedMaxVer == 2)
+              if (autoLoginUserIndexGui != -1 && deserializedMaxVer == 2)
               {
-                credentialsList[autLoginUserIndexGui].AutoLoginByService = true;
+                credentialsList[autoLoginUserIndexGui].AutoLoginByService = true;
               }
 
               credentialsList = FixSids(credentialsList, sharedSavedMachineSid);
@@ -270,8 +270,7 @@ namespace MiddleLayerSubsystems
     {
       lock (ProfilesEntitiesLock)
       {
-        var users = ProfilesEntities.Users;
-        var user = users.FirstOrDefault(p => p.Login == userLogin);
+        var user = ProfilesEntities.Users.FirstOrDefault(p => p.Login == userLogin);
         if (user != null)
         {
           user.AutoLogService = value;
@@ -291,9 +290,9 @@ namespace MiddleLayerSubsystems
         foreach (var user in users)
         {
           user.UserSidSettings.Load();
-          var sid = user.UserSidSettings.FirstOrDefault(p => p.Sid != "machine:");
-          var s = sid != null ? sid.Sid : WindowsPrincipalHelper.MachineSid;
-          list.Add(GetAuthCredentials(user, s));
+          var sidSettings = user.UserSidSettings.FirstOrDefault(p => p.Sid != "machine:");
+          var sid = sidSettings != null ? sidSettings.Sid : WindowsPrincipalHelper.MachineSid;
+          list.Add(GetAuthCredentials(user, sid));
         }
         return list.ToArray();
       }
@@ -307,8 +306,7 @@ namespace MiddleLayerSubsystems
         if (userSettings != null)
         {
           userSettings.UsersReference.Load();
-          var user = userSettings.Users;
-          return GetAuthCredentials(user, userSid);
+          return GetAuthCredentials(userSettings.Users, userSid);
         }
         return null;
       }
@@ -333,28 +331,22 @@ namespace MiddleLayerSubsystems
           var sidSettings = user.UserSidSettings.FirstOrDefault(p => p.Sid == credentials.Sid);
           if (sidSettings == null)
           {
-            var userSettings = new UserSidSettings();
-            userSettings.Sid = credentials.Sid;
-            userSettings.Users = user;
-            sidSettings = userSettings;
+            sidSettings = new UserSidSettings { Sid = credentials.Sid, Users = user };
             ProfilesEntities.AddToUserSidSettings(sidSettings);
             settingsAdded = true;
           }
         }
         else
         {
-          var newUser = new Users();
-          newUser.Login = credentials.Login;
-          newUser.Password = string.Empty;
-          newUser.AutoLogService = !ProfilesEntities.Users.Any();
-          user = newUser;
+          user = new Users
+          {
+            Login = credentials.Login,
+            Password = string.Empty,
+            AutoLogService = !ProfilesEntities.Users.Any()
+          };
           credentials.Accept(new Visitor(user, this));
           ProfilesEntities.AddToUsers(user);
-          var userSidSettings = new UserSidSettings();
-          userSidSettings.Sid = credentials.Sid;
-          userSidSettings.Users = user;
-          var sidSettings = userSidSettings;
-          ProfilesEntities.AddToUserSidSettings(sidSettings);
+          ProfilesEntities.AddToUserSidSettings(new UserSidSettings { Sid = credentials.Sid, Users = user });
           settingsAdded = true;
         }
         ProfilesEntities.SaveChanges();
@@ -375,12 +367,11 @@ namespace MiddleLayerSubsystems
       lock (ProfilesEntitiesLock)
       {
         var exists = ProfilesEntities.Users.Any(p => p.Login == login);
-        string foundSid;
         if (exists)
         {
           var user = ProfilesEntities.Users.First(p => p.Login == login);
           user.UserSidSettings.Load();
-          foundSid =
+          var foundSid =
             user.UserSidSettings.Where(p => p.Sid == sid).Select(p => p.Sid).FirstOrDefault();
           return foundSid != null ? GetAuthCredentials(user, foundSid) : null;
 
